@@ -263,6 +263,7 @@ namespace AudioLab
             // The "--minimized" flag is accepted in any position and in any letter case.
             for (int i = 0; i < e.Args.Length; i++) if (string.Equals(e.Args[i], "--minimized", StringComparison.OrdinalIgnoreCase)) minimized = true;
             _controller = new Controller(false);
+            if (_controller.Prefs.StartMinimized) minimized = true;
             _window = new MainWindow(_controller, minimized);
             // Assigned after the window exists, so Ui is null while the Controller and the window
             // are being constructed.

@@ -125,6 +125,7 @@ namespace AudioLab
             Add(m, "common.on", "켜짐", "ON");
             Add(m, "common.off", "꺼짐", "OFF");
             Add(m, "common.save", "저장", "Save");
+            Add(m, "common.apply", "적용", "Apply");
             Add(m, "common.delete", "삭제", "Delete");
             Add(m, "common.enabled", "사용", "Enabled");
             Add(m, "common.disabled", "사용 안 함", "Disabled");
