@@ -21,7 +21,8 @@ namespace AudioLab.Tests
     {
         private static string BuildDir
         {
-            get { return Path.GetDirectoryName(typeof(Setup).Assembly.Location); }
+            // CodeBase, not Location: the runner may load assemblies from a shadow copy.
+            get { return Path.GetDirectoryName(new Uri(typeof(Setup).Assembly.CodeBase).LocalPath); }
         }
 
         private static string NewTempDir()

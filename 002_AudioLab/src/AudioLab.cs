@@ -129,6 +129,9 @@ namespace AudioLab
             _timer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Render);
             _timer.Interval = TimeSpan.FromMilliseconds(33);
             _timer.Tick += (s, e) => { _shell.Tick(); };
+            // The window's own switches and a monitor stopped by the system change the engine
+            // without the tray, so its check follows the engine here.
+            _timer.Tick += (s, e) => { if (_tray != null) _tray.SetMonitorState(controller.MonitorOn); };
             _timer.Start();
 
             // Both branches cancel the close; the window only really closes during Shutdown, after
