@@ -285,9 +285,10 @@ namespace AudioLab.Audio
         }
 
         /// <summary>
-        /// The boost node lives in the adapter's topology, not the endpoint's: the endpoint's
-        /// connector leads to the adapter, and the walk goes upstream from there towards the jack.
-        /// Null when no part on the way is a boost with a volume level.
+        /// The boost node lives in the adapter's topology, not the endpoint's: the capture
+        /// endpoint's connector leads to the adapter's jack, where the microphone's signal enters,
+        /// and the walk goes downstream from there towards the converter. Null when no part on the
+        /// way is a boost with a volume level.
         /// </summary>
         private IAudioVolumeLevel FindBoost(string id)
         {
@@ -303,7 +304,7 @@ namespace AudioLab.Audio
                 connector.GetConnectedTo(out connectedTo);
                 var start = connectedTo as IPart;
                 if (start == null) return null;
-                return SearchUpstream(start, new HashSet<string>(), 0);
+                return SearchDownstream(start, new HashSet<string>(), 0);
             }
             finally
             {
@@ -315,10 +316,10 @@ namespace AudioLab.Audio
         }
 
         /// <summary>
-        /// Depth-first through the incoming parts; the visited set of global ids keeps a topology
+        /// Depth-first through the outgoing parts; the visited set of global ids keeps a topology
         /// with loops from being walked forever.
         /// </summary>
-        private static IAudioVolumeLevel SearchUpstream(IPart part, HashSet<string> visited, int depth)
+        internal static IAudioVolumeLevel SearchDownstream(IPart part, HashSet<string> visited, int depth)
         {
             string globalId;
             part.GetGlobalId(out globalId);
@@ -339,25 +340,29 @@ namespace AudioLab.Audio
                 {
                     // A part named like a boost but without a volume level: keep looking.
                 }
+                catch (InvalidCastException)
+                {
+                    // The same, answered with E_NOINTERFACE, which the runtime raises as this.
+                }
             }
 
-            IPartsList incoming;
-            try { part.EnumPartsIncoming(out incoming); }
+            IPartsList outgoing;
+            try { part.EnumPartsOutgoing(out outgoing); }
             catch (COMException) { return null; }
             try
             {
                 int count;
-                incoming.GetCount(out count);
+                outgoing.GetCount(out count);
                 for (int i = 0; i < count; i++)
                 {
                     IPart next;
-                    incoming.GetPart(i, out next);
-                    IAudioVolumeLevel found = SearchUpstream(next, visited, depth + 1);
+                    outgoing.GetPart(i, out next);
+                    IAudioVolumeLevel found = SearchDownstream(next, visited, depth + 1);
                     if (found != null) return found;
                     CoreAudio.Release(next);
                 }
             }
-            finally { CoreAudio.Release(incoming); }
+            finally { CoreAudio.Release(outgoing); }
             return null;
         }
 
