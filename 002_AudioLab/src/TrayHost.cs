@@ -58,6 +58,15 @@ namespace AudioLab
             };
             _menu.Items.Add(exit);
 
+            // A language switch rebuilds the window but not this menu, so the labels are read
+            // again each time it opens.
+            _menu.Opening += delegate
+            {
+                show.Text = Loc.T("tray.show");
+                _monitorItem.Text = Loc.T("tray.monitor");
+                exit.Text = Loc.T("tray.exit");
+            };
+
             _icon = new WF.NotifyIcon();
             _icon.Text = "AudioLab";
             _icon.Icon = SystemIcons.Application;

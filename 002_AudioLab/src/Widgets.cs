@@ -452,14 +452,18 @@ namespace AudioLab
                 menu.Items.Add(none);
             }
 
-            menu.Items.Add(new Separator());
-            MenuItem setDefault = new MenuItem();
-            setDefault.Foreground = Palette.B(_p.TextPrimary);
-            setDefault.Header = Loc.T("common.setDefault");
-            // Disabled when nothing is selected or the selection already is the default.
-            setDefault.IsEnabled = selected != null && !selected.IsDefault;
-            setDefault.Click += delegate { RequestDefault(); };
-            menu.Items.Add(setDefault);
+            // Offered only where the owner handles it: the monitor's output picker does not.
+            if (DefaultRequested != null)
+            {
+                menu.Items.Add(new Separator());
+                MenuItem setDefault = new MenuItem();
+                setDefault.Foreground = Palette.B(_p.TextPrimary);
+                setDefault.Header = Loc.T("common.setDefault");
+                // Disabled when nothing is selected or the selection already is the default.
+                setDefault.IsEnabled = selected != null && !selected.IsDefault;
+                setDefault.Click += delegate { RequestDefault(); };
+                menu.Items.Add(setDefault);
+            }
 
             menu.IsOpen = true;
         }
