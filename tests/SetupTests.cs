@@ -107,6 +107,9 @@ namespace AudioLab.Tests
         {
             form.Show();
             Field<Button>(form, "_primary").PerformClick();
+            // As the title-bar close button does while the run goes on: the window stays.
+            form.Close();
+            Assert.False(form.IsDisposed);
             var watch = Stopwatch.StartNew();
             while (!Field<Button>(form, "_primary").Enabled && watch.ElapsedMilliseconds < 30000)
             {

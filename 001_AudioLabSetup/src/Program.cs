@@ -167,8 +167,8 @@ namespace AudioLabSetup
             }
 
             Report(progress, 75, "파일 삭제…");
-            // Only these names are deleted. Any other file left in the folder sends
-            // ScheduleFolderRemoval down its recursive cmd path.
+            // Only these names are deleted. Any other file or subfolder left in the folder sends
+            // ScheduleFolderRemoval down its recursive PowerShell path.
             string[] files = { ExeName, SetupName, "AudioLab-x86.exe", "AudioLab-x64.exe" };
             foreach (string name in files)
             {
@@ -330,27 +330,31 @@ namespace AudioLabSetup
         }
 
         /// <summary>
-        /// An empty folder is deleted right away. Anything else is handed to cmd, and Process.Start
-        /// returns without waiting for it.
+        /// An empty folder is deleted right away. Anything else, subfolders included, is handed to
+        /// PowerShell, and Process.Start returns without waiting for it.
         /// </summary>
         private static void ScheduleFolderRemoval(string folder)
         {
             try
             {
                 if (!Directory.Exists(folder)) return;
-                if (Directory.GetFiles(folder).Length == 0)
+                if (Directory.GetFileSystemEntries(folder).Length == 0)
                 {
                     Directory.Delete(folder, false);
                     return;
                 }
 
-                // Ask a detached cmd instance to remove the folder once this
-                // process (the installer itself) has released its file handle.
-                var psi = new ProcessStartInfo("cmd.exe", "/c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + folder + "\"")
+                // Ask a detached PowerShell instance to remove the folder once this process (the
+                // installer itself, whose window may stay open for a while) has exited and released
+                // its file handle. The folder goes in through the environment, so no quoting applies.
+                var psi = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -Command \"Wait-Process -Id " +
+                    Process.GetCurrentProcess().Id + " -ErrorAction SilentlyContinue; " +
+                    "Remove-Item -LiteralPath $env:AUDIOLAB_REMOVE -Recurse -Force\"")
                 {
                     CreateNoWindow = true,
                     UseShellExecute = false
                 };
+                psi.EnvironmentVariables["AUDIOLAB_REMOVE"] = folder;
                 Process.Start(psi);
             }
             catch
@@ -486,6 +490,9 @@ namespace AudioLabSetup
             // Closes the form at any time the button is enabled. It is disabled while a run is in
             // progress.
             _secondary.Click += delegate { Close(); };
+            // The title-bar close button cannot end a run either: the worker reports back to this
+            // form, and a background thread would be cut off with the process.
+            FormClosing += delegate(object sender, FormClosingEventArgs e) { if (_busy) e.Cancel = true; };
 
             Controls.AddRange(new Control[] { title, sub, pathLabel, _desktop, _progress, _status, _primary, _secondary });
         }
