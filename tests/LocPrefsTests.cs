@@ -65,6 +65,10 @@ namespace AudioLab.Tests
                 p.CloseToTray = true;
                 p.Save();
                 Assert.True(Prefs.Load().CloseToTray);
+
+                // A fresh install's settings are already at version 2, so the choice is kept too.
+                new Prefs { CloseToTray = true }.Save();
+                Assert.True(Prefs.Load().CloseToTray);
             });
         }
 

@@ -396,13 +396,14 @@ namespace AudioLab
 
         private static int RenderSnapshot(string path, double scale, string lang, string theme, int view)
         {
+            Controller controller = null;
             try
             {
                 // The language is set both before the Controller and Shell exist and again after
                 // Prefs.Lang is overwritten, so the argument's language is in effect when the
                 // Shell is built.
                 if (!string.IsNullOrEmpty(lang)) Loc.SetLang(lang);
-                var controller = new Controller(true);
+                controller = new Controller(true);
                 if (!string.IsNullOrEmpty(lang)) { controller.Prefs.Lang = lang; Loc.SetLang(lang); }
                 if (!string.IsNullOrEmpty(theme)) controller.Prefs.Theme = theme;
                 // This Shell is never placed in a window, so layout is driven by hand with
@@ -429,6 +430,7 @@ namespace AudioLab
                 return 0;
             }
             catch (Exception e) { Log.Error("snapshot failed", e); return 2; }
+            finally { if (controller != null) controller.Dispose(); }
         }
     }
 }

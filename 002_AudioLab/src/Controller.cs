@@ -200,7 +200,11 @@ namespace AudioLab
             // same device again doesn't restart the monitor.
             if (string.IsNullOrEmpty(id) || string.Equals(id, _renderId, StringComparison.OrdinalIgnoreCase)) return;
             _renderId = id;
-            if (!DesignMode) _renderEndpoint = Devices.OpenEndpoint(id);
+            if (!DesignMode)
+            {
+                if (_renderEndpoint != null) _renderEndpoint.Dispose();
+                _renderEndpoint = Devices.OpenEndpoint(id);
+            }
             // The monitor follows the render device unless the user pinned its output elsewhere.
             if (_monitorOn && Prefs.MonitorOutputId.Length == 0) SetMonitor(true);
             RaiseDevicesChanged();
@@ -215,6 +219,7 @@ namespace AudioLab
             Prefs.CaptureId = id;
             if (!DesignMode)
             {
+                if (_captureEndpoint != null) _captureEndpoint.Dispose();
                 _captureEndpoint = Devices.OpenEndpoint(id);
                 Prefs.Save();
             }
@@ -413,9 +418,9 @@ namespace AudioLab
         public List<AppSession> AppSessions { get { return _sessions; } }
 
         /// <summary>
-        /// Outside design mode, the session objects held so far are released before a new list is
-        /// fetched for the selected render device. Failures are logged, and the field is returned
-        /// as it stands.
+        /// Outside design mode, the session objects held so far are released and dropped before a
+        /// new list is fetched for the selected render device. Failures are logged, and the list
+        /// then stays empty.
         /// </summary>
         public List<AppSession> RefreshSessions()
         {
@@ -427,6 +432,7 @@ namespace AudioLab
                 return _sessions;
             }
             SessionService.Release(_sessions);
+            _sessions = new List<AppSession>();
             try
             {
                 if (Devices != null && _renderId.Length > 0)
@@ -656,11 +662,14 @@ namespace AudioLab
         }
 
         /// <summary>
-        /// Disposes the engine before the device service.
+        /// Disposes the engine, then the endpoint handles and sessions, then the device service.
         /// </summary>
         public void Dispose()
         {
             if (Monitor != null) Monitor.Dispose();
+            if (_renderEndpoint != null) _renderEndpoint.Dispose();
+            if (_captureEndpoint != null) _captureEndpoint.Dispose();
+            SessionService.Release(_sessions);
             if (Devices != null) Devices.Dispose();
         }
     }

@@ -147,6 +147,8 @@ namespace AudioLab
                         modifiers |= 0x0008;
                         continue;
                 }
+                // A digit names its number key (Key.D0 to Key.D9), not the Key value it spells.
+                if (token.Length == 1 && token[0] >= '0' && token[0] <= '9') token = "D" + token;
                 Key k;
                 if (!Enum.TryParse(token, true, out k))
                 {

@@ -1840,11 +1840,10 @@ namespace AudioLab
             Border hotkeyCard = Ui.Card(_p, out hotkeys, 20);
             hotkeyCard.Margin = new Thickness(0, 0, 0, 12);
             hotkeys.Children.Add(CardTitle(Loc.T("settings.hotkeys")));
-            // The `volume` flag marks the two volume rows, which `HotkeyRow` tells apart by tag.
-            // The monitor row passes false and always writes `HotkeyMonitor`.
-            hotkeys.Children.Add(HotkeyRow(Loc.T("settings.hotkey.monitor"), _c.Prefs.HotkeyMonitor, false));
-            hotkeys.Children.Add(HotkeyRow(Loc.T("settings.hotkey.volup"), _c.Prefs.HotkeyVolUp, true));
-            hotkeys.Children.Add(HotkeyRow(Loc.T("settings.hotkey.voldown"), _c.Prefs.HotkeyVolDown, true));
+            // The `tag` names the pref each row writes: 0 the monitor, 1 volume up, 2 volume down.
+            hotkeys.Children.Add(HotkeyRow(Loc.T("settings.hotkey.monitor"), _c.Prefs.HotkeyMonitor, 0));
+            hotkeys.Children.Add(HotkeyRow(Loc.T("settings.hotkey.volup"), _c.Prefs.HotkeyVolUp, 1));
+            hotkeys.Children.Add(HotkeyRow(Loc.T("settings.hotkey.voldown"), _c.Prefs.HotkeyVolDown, 2));
             TextBlock note = Ui.Label(Loc.T("settings.hotkeyHint"), 10, Palette.B(_p.TextMuted), FontWeights.Normal);
             note.Margin = new Thickness(2, 8, 0, 0);
             hotkeys.Children.Add(note);
@@ -2004,7 +2003,7 @@ namespace AudioLab
         /// loses focus. The box's `Tag` records which pref it belongs to: 0 for the monitor hotkey,
         /// 1 for volume up and 2 for volume down.
         /// </summary>
-        private UIElement HotkeyRow(string label, string current, bool volume)
+        private UIElement HotkeyRow(string label, string current, int tag)
         {
             Grid row = new Grid();
             row.Margin = new Thickness(0, 5, 0, 5);
@@ -2023,7 +2022,7 @@ namespace AudioLab
             box.LostFocus += delegate
             {
                 string text = box.Text.Trim();
-                if (volume)
+                if (tag != 0)
                 {
                     // A null tag is treated as 0, and 0 or 2 both write volume-down. Only tag 1
                     // writes volume-up.
@@ -2036,10 +2035,9 @@ namespace AudioLab
                 }
                 _c.Prefs.Save();
             };
-            // For volume rows, the tag is chosen by comparing the starting text with the stored
-            // volume-up hotkey, using an ordinal comparison. The tag is assigned after the handler
-            // is attached, which works because the handler only reads it when focus is lost.
-            box.Tag = volume ? (string.Equals(current, _c.Prefs.HotkeyVolUp) ? (object)1 : (object)2) : (object)0;
+            // The tag is assigned after the handler is attached, which works because the handler
+            // only reads it when focus is lost.
+            box.Tag = tag;
             Grid.SetColumn(box, 1);
             row.Children.Add(box);
             return row;

@@ -171,7 +171,7 @@ namespace AudioLab
         public double HighGainDb;    // -12..+12 dB
         public bool GateEnabled;
         public double GateThresholdDb = -45.0; // -80..-6 dB
-        public int SchemaVersion = 1;
+        public int SchemaVersion = 2;
         public string HotkeyMonitor = "Ctrl+Alt+M";
         public string HotkeyVolUp = "Ctrl+Alt+Up";
         public string HotkeyVolDown = "Ctrl+Alt+Down";
