@@ -333,7 +333,7 @@ namespace AudioLab
             logo.Effect = Ui.Glow(_p.Accent, 26, 0.55);
             logo.HorizontalAlignment = HorizontalAlignment.Center;
             logo.VerticalAlignment = VerticalAlignment.Center;
-            Path logoIcon = Icons.Create("M12 3.5 A2.6 2.6 0 0 1 14.6 6.1 V11.4 A2.6 2.6 0 0 1 9.4 11.4 V6.1 A2.6 2.6 0 0 1 12 3.5 Z M5.8 11.2 A6.2 6.2 0 0 0 18.2 11.2 M12 17.6 V20.5 M8.6 20.5 H15.4", Brushes.White, 22, 1.8);
+            Path logoIcon = Icons.Create(Icons.Mic, Brushes.White, 22, 1.8);
             logoIcon.HorizontalAlignment = HorizontalAlignment.Center;
             logoIcon.VerticalAlignment = VerticalAlignment.Center;
             logo.Child = logoIcon;
@@ -344,11 +344,11 @@ namespace AudioLab
             // lists.
             StackPanel nav = new StackPanel();
             nav.Margin = new Thickness(0, 10, 0, 0);
-            nav.Children.Add(CreateNavItem(0, "M4 11.2 L12 4.5 L20 11.2 V19.2 A0.8 0.8 0 0 1 19.2 20 H14.5 V14 H9.5 V20 H4.8 A0.8 0.8 0 0 1 4 19.2 Z", "nav.dashboard"));
-            nav.Children.Add(CreateNavItem(1, "M2.5 12 H5 L7.5 6 L11 18 L14 5 L16.5 12 H21.5", "nav.monitor"));
-            nav.Children.Add(CreateNavItem(2, "M6.5 4 V9 M6.5 15 V20 M12 4 V13 M12 19 V20 M17.5 4 V7 M17.5 13 V20", "nav.mixer"));
-            nav.Children.Add(CreateNavItem(3, "M6.5 4 H17.5 V20 L12 16.2 L6.5 20 Z", "nav.presets"));
-            nav.Children.Add(CreateNavItem(4, "M4 7 H13 M17.5 7 H20 M4 12 H6.5 M11 12 H20 M4 17 H14.5 M19 17 H20", "nav.settings"));
+            nav.Children.Add(CreateNavItem(0, Icons.Dashboard, "nav.dashboard"));
+            nav.Children.Add(CreateNavItem(1, Icons.Monitor, "nav.monitor"));
+            nav.Children.Add(CreateNavItem(2, Icons.Faders, "nav.mixer"));
+            nav.Children.Add(CreateNavItem(3, Icons.Presets, "nav.presets"));
+            nav.Children.Add(CreateNavItem(4, Icons.Settings, "nav.settings"));
             Grid.SetRow(nav, 1);
             content.Children.Add(nav);
 
@@ -509,9 +509,9 @@ namespace AudioLab
             windowButtons.Orientation = Orientation.Horizontal;
             windowButtons.VerticalAlignment = VerticalAlignment.Top;
             windowButtons.Margin = new Thickness(0, 6, 0, 0);
-            windowButtons.Children.Add(Ui.IconButton("M5 12 H19", _p, delegate { if (MinimizeRequested != null) { MinimizeRequested(); } }, 34));
-            windowButtons.Children.Add(Ui.IconButton("M5.5 5.5 H18.5 V18.5 H5.5 Z", _p, delegate { if (MaximizeRequested != null) { MaximizeRequested(); } }, 34));
-            Border close = Ui.IconButton("M6.5 6.5 L17.5 17.5 M17.5 6.5 L6.5 17.5", _p, delegate { if (CloseRequested != null) { CloseRequested(); } }, 34);
+            windowButtons.Children.Add(Ui.IconButton(Icons.Minimize, _p, delegate { if (MinimizeRequested != null) { MinimizeRequested(); } }, 34));
+            windowButtons.Children.Add(Ui.IconButton(Icons.Maximize, _p, delegate { if (MaximizeRequested != null) { MaximizeRequested(); } }, 34));
+            Border close = Ui.IconButton(Icons.Close, _p, delegate { if (CloseRequested != null) { CloseRequested(); } }, 34);
             // Only `MouseEnter` is handled on the close button, so the danger tint is applied on
             // hover without a matching handler here to remove it.
             close.MouseEnter += delegate { close.Background = Ui.Alpha(_p.Danger, 90); };
@@ -696,8 +696,8 @@ namespace AudioLab
 
             StackPanel titles = new StackPanel();
             Path icon = Icons.Create(capture
-                ? "M12 3.5 A2.6 2.6 0 0 1 14.6 6.1 V11.4 A2.6 2.6 0 0 1 9.4 11.4 V6.1 A2.6 2.6 0 0 1 12 3.5 Z M5.8 11.2 A6.2 6.2 0 0 0 18.2 11.2 M12 17.6 V20.5 M8.6 20.5 H15.4"
-                : "M4 9.2 H6.8 L11.2 5.8 V18.2 L6.8 14.8 H4 Z M14.8 9.5 A3.6 3.6 0 0 1 14.8 14.5 M17.2 7.2 A6.8 6.8 0 0 1 17.2 16.8",
+                ? Icons.Mic
+                : Icons.Speaker,
                 Palette.B(capture ? _p.Accent2 : _p.Accent), 15, 1.7);
             icon.Margin = new Thickness(0, 0, 8, 0);
             icon.VerticalAlignment = VerticalAlignment.Center;
@@ -802,7 +802,7 @@ namespace AudioLab
 
             StackPanel muteContent = new StackPanel();
             muteContent.Orientation = Orientation.Horizontal;
-            Path muteIcon = Icons.Create("M4 9.2 H6.8 L11.2 5.8 V18.2 L6.8 14.8 H4 Z M14.8 9.5 A3.6 3.6 0 0 1 14.8 14.5 M17.2 7.2 A6.8 6.8 0 0 1 17.2 16.8",
+            Path muteIcon = Icons.Create(Icons.Speaker,
                 Palette.B(_p.TextSecondary), 15, 1.7);
             muteIcon.Margin = new Thickness(0, 0, 8, 0);
             muteIcon.VerticalAlignment = VerticalAlignment.Center;
@@ -961,7 +961,7 @@ namespace AudioLab
             _powerButton.Cursor = Cursors.Hand;
             _powerButton.Effect = Ui.Glow(_p.Accent, 40, 0.25);
 
-            _powerIcon = Icons.Create("M12 3.6 V11.4 M7.4 6.2 A7 7 0 1 0 16.6 6.2",
+            _powerIcon = Icons.Create(Icons.Power,
                 Palette.B(_p.TextSecondary), 58, 3.0);
             _powerIcon.HorizontalAlignment = HorizontalAlignment.Center;
             _powerIcon.VerticalAlignment = VerticalAlignment.Center;
@@ -1147,7 +1147,7 @@ namespace AudioLab
             warn.Margin = new Thickness(0, 0, 0, 14);
             StackPanel warnInner = new StackPanel();
             warnInner.Orientation = Orientation.Horizontal;
-            Path warnIcon = Icons.Create("M4.2 14.2 V12 A7.8 7.8 0 0 1 19.8 12 V14.2 M4.2 14.2 H6.9 V20 H6 A1.8 1.8 0 0 1 4.2 18.2 Z M19.8 14.2 H17.1 V20 H18 A1.8 1.8 0 0 0 19.8 18.2 Z",
+            Path warnIcon = Icons.Create(Icons.Headphones,
                 Palette.B(_p.Warn), 15, 1.7);
             warnIcon.Margin = new Thickness(0, 0, 9, 0);
             warnIcon.VerticalAlignment = VerticalAlignment.Center;
@@ -1567,8 +1567,8 @@ namespace AudioLab
             StackPanel nameLine = new StackPanel();
             nameLine.Orientation = Orientation.Horizontal;
             Path icon = Icons.Create(session.IsSystemSounds
-                ? "M4 9.2 H6.8 L11.2 5.8 V18.2 L6.8 14.8 H4 Z M14.8 9.5 A3.6 3.6 0 0 1 14.8 14.5 M17.2 7.2 A6.8 6.8 0 0 1 17.2 16.8"
-                : "M5 5.5 H19 V18.5 H5 Z M5 9.5 H19",
+                ? Icons.Speaker
+                : Icons.App,
                 Palette.B(_p.TextSecondary), 13, 1.6);
             icon.Margin = new Thickness(0, 0, 7, 0);
             icon.VerticalAlignment = VerticalAlignment.Center;
@@ -1628,8 +1628,8 @@ namespace AudioLab
             mute.BorderBrush = session.Muted ? Ui.Alpha(_p.Danger, 140) : Palette.B(_p.CardBorder);
             mute.BorderThickness = new Thickness(1);
             Path muteIcon = Icons.Create(session.Muted
-                ? "M4 9.2 H6.8 L11.2 5.8 V18.2 L6.8 14.8 H4 Z M15.2 9.6 L20 14.4 M20 9.6 L15.2 14.4"
-                : "M4 9.2 H6.8 L11.2 5.8 V18.2 L6.8 14.8 H4 Z M14.8 9.5 A3.6 3.6 0 0 1 14.8 14.5 M17.2 7.2 A6.8 6.8 0 0 1 17.2 16.8",
+                ? Icons.SpeakerMute
+                : Icons.Speaker,
                 Palette.B(session.Muted ? _p.Danger : _p.TextSecondary), 15, 1.7);
             muteIcon.HorizontalAlignment = HorizontalAlignment.Center;
             muteIcon.VerticalAlignment = VerticalAlignment.Center;
@@ -1644,8 +1644,8 @@ namespace AudioLab
                 mute.Background = next ? Ui.Alpha(_p.Danger, 70) : Palette.B(_p.ElevatedBg);
                 mute.BorderBrush = next ? Ui.Alpha(_p.Danger, 140) : Palette.B(_p.CardBorder);
                 muteIcon.Data = Icons.Geometry(next
-                    ? "M4 9.2 H6.8 L11.2 5.8 V18.2 L6.8 14.8 H4 Z M15.2 9.6 L20 14.4 M20 9.6 L15.2 14.4"
-                    : "M4 9.2 H6.8 L11.2 5.8 V18.2 L6.8 14.8 H4 Z M14.8 9.5 A3.6 3.6 0 0 1 14.8 14.5 M17.2 7.2 A6.8 6.8 0 0 1 17.2 16.8");
+                    ? Icons.SpeakerMute
+                    : Icons.Speaker);
                 muteIcon.Stroke = Palette.B(next ? _p.Danger : _p.TextSecondary);
                 slider.Opacity = next ? 0.5 : 1.0;
                 valueText.Foreground = Palette.B(next ? _p.TextMuted : _p.TextSecondary);
@@ -2214,8 +2214,8 @@ namespace AudioLab
             button.BorderBrush = muted ? Ui.Alpha(_p.Danger, 140) : Palette.B(_p.CardBorder);
             icon.Stroke = Palette.B(muted ? _p.Danger : _p.TextSecondary);
             icon.Data = Icons.Geometry(muted
-                ? "M4 9.2 H6.8 L11.2 5.8 V18.2 L6.8 14.8 H4 Z M15.2 9.6 L20 14.4 M20 9.6 L15.2 14.4"
-                : "M4 9.2 H6.8 L11.2 5.8 V18.2 L6.8 14.8 H4 Z M14.8 9.5 A3.6 3.6 0 0 1 14.8 14.5 M17.2 7.2 A6.8 6.8 0 0 1 17.2 16.8");
+                ? Icons.SpeakerMute
+                : Icons.Speaker);
             text.Text = muted ? Loc.T("common.unmute") : Loc.T("common.mute");
             text.Foreground = Palette.B(muted ? _p.Danger : _p.TextSecondary);
         }
