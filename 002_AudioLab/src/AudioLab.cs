@@ -184,8 +184,7 @@ namespace AudioLab
 
         private IntPtr WndProc(IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            const int WM_HOTKEY = 0x0312;
-            if (message == WM_HOTKEY)
+            if (message == Native.WmHotkey)
             {
                 // For WM_HOTKEY, wParam carries the id given at registration.
                 int id = wParam.ToInt32();
