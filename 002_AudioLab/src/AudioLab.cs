@@ -343,13 +343,13 @@ namespace AudioLab
                 {
                     var s0 = sessions[0];
                     float before = s0.Volume;
-                    bool t = c.SetSessionVolume(s0, 0.5);
+                    bool ok = c.SetSessionVolume(s0, 0.5);
                     // The "after" value is read from the same session object, not from a fresh
                     // RefreshSessions call.
                     float after = s0.Volume;
                     // Restores the session volume captured before the test.
                     c.SetSessionVolume(s0, before);
-                    lines.Add("session volume roundtrip: target=" + s0.ProcessName + " ok=" + t + " read=" + after.ToString("F2") + " restored=" + before.ToString("F2"));
+                    lines.Add("session volume roundtrip: target=" + s0.ProcessName + " ok=" + ok + " read=" + after.ToString("F2") + " restored=" + before.ToString("F2"));
                     lines.Add("session mute test=" + c.SetSessionMute(s0, false));
                 }
                 // DSP prefs.

@@ -428,7 +428,7 @@ namespace AudioLab
             {
                 // The demo list is built only once, so volume and mute edits made in design mode
                 // survive later refreshes.
-                if (_sessions.Count == 0) _sessions = DemoSession();
+                if (_sessions.Count == 0) _sessions = DemoSessions();
                 return _sessions;
             }
             SessionService.Release(_sessions);
@@ -442,7 +442,7 @@ namespace AudioLab
             return _sessions;
         }
 
-        private static List<AppSession> DemoSession()
+        private static List<AppSession> DemoSessions()
         {
             var list = new List<AppSession>();
             // The last name is the localized system-sounds entry, which the loop below marks with

@@ -133,14 +133,14 @@ namespace AudioLab
             dc.DrawRoundedRectangle(trackFill, new Pen(Palette.B(pal.CardBorder), 1), track, r, r);
 
             // knob
-            double kr = h - 6;
+            double knobDiameter = h - 6;
             // The handle diameter is h - 6, leaving a 3 px margin, and it travels w - h. For w =
             // 44 and h = 24 the diameter is 18 and the centre moves from 12 to 32, keeping 3 px
             // clear of each end.
             double travel = w - h;
-            double cx = 3 + kr / 2 + travel * k;
+            double cx = 3 + knobDiameter / 2 + travel * k;
             Point kc = new Point(cx, h / 2);
-            dc.DrawEllipse(Brushes.White, null, kc, kr / 2, kr / 2);
+            dc.DrawEllipse(Brushes.White, null, kc, knobDiameter / 2, knobDiameter / 2);
         }
     }
 

@@ -1041,22 +1041,22 @@ namespace AudioLab
             grid.Children.Add(controls);
 
             StackPanel meters;
-            // `meters` is filled further down after the card has already been placed in `dsps`.
-            // That works because only the card is added to `dsps`; the stack panel inside it is
-            // filled in afterwards.
+            // `meters` is filled further down after the card has already been placed in
+            // `rightColumn`. That works because only the card is added to `rightColumn`; the stack
+            // panel inside it is filled in afterwards.
             Border card = Ui.Card(_p, out meters, 22);
             card.Margin = new Thickness(12, 0, 0, 0);
 
-            StackPanel dsps = new StackPanel();
-            dsps.Margin = new Thickness(12, 0, 0, 0);
-            dsps.Children.Add(card);
+            StackPanel rightColumn = new StackPanel();
+            rightColumn.Margin = new Thickness(12, 0, 0, 0);
+            rightColumn.Children.Add(card);
             // The DSP card's body is received into the `_dspBody` field before `BuildDspPanel`
             // runs, because that method fills `_dspBody` and returns early while it is null.
             Border dspCard = Ui.Card(_p, out _dspBody, 20);
             dspCard.Margin = new Thickness(0, 12, 0, 0);
             BuildDspPanel();
-            dsps.Children.Add(dspCard);
-            Grid.SetColumn(dsps, 1);
+            rightColumn.Children.Add(dspCard);
+            Grid.SetColumn(rightColumn, 1);
 
             meters.Children.Add(SectionHeader(Loc.T("monitor.inLevel"), _p.Accent2));
             _monIn = new LevelMeter();
@@ -1132,10 +1132,9 @@ namespace AudioLab
             arrow.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(arrow, 1);
             route.Children.Add(arrow);
-            Border routeOutBox = RouteBox(_c.MonitorOutputName, out _routeOutLabel);
-            _routeOut = routeOutBox;
-            Grid.SetColumn(routeOutBox, 2);
-            route.Children.Add(routeOutBox);
+            _routeOut = RouteBox(_c.MonitorOutputName, out _routeOutLabel);
+            Grid.SetColumn(_routeOut, 2);
+            route.Children.Add(_routeOut);
             meters.Children.Add(route);
 
             Border warn = new Border();
@@ -1165,7 +1164,7 @@ namespace AudioLab
             _wave.Height = 86;
             meters.Children.Add(_wave);
 
-            grid.Children.Add(dsps);
+            grid.Children.Add(rightColumn);
             return grid;
         }
 
@@ -1439,8 +1438,7 @@ namespace AudioLab
             dot.VerticalAlignment = VerticalAlignment.Center;
             dot.Margin = new Thickness(0, 0, 8, 0);
             panel.Children.Add(dot);
-            TextBlock t = Ui.Label(text, 10.5, Palette.B(_p.TextMuted), FontWeights.Bold);
-            panel.Children.Add(t);
+            panel.Children.Add(Ui.Label(text, 10.5, Palette.B(_p.TextMuted), FontWeights.Bold));
             return panel;
         }
 
@@ -2276,8 +2274,8 @@ namespace AudioLab
             {
                 // The header chip shows the live latency only while monitoring is on and the
                 // latency is positive. Otherwise it falls back to the configured buffer size.
-                double active = _c.MonitorOn ? _c.LatencyMs : 0;
-                _latencyText.Text = active > 0 ? active.ToString("F0") + " ms" : _c.Prefs.BufferMs + " ms";
+                double liveLatency = _c.MonitorOn ? _c.LatencyMs : 0;
+                _latencyText.Text = liveLatency > 0 ? liveLatency.ToString("F0") + " ms" : _c.Prefs.BufferMs + " ms";
             }
         }
 
