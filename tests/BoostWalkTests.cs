@@ -13,8 +13,6 @@ namespace AudioLab.Tests
 {
     public class BoostWalkTests
     {
-        private const int ENotFound = unchecked((int)0x80070490);
-
         private sealed class Level : IAudioVolumeLevel
         {
             public void GetChannelCount(out int channels) { channels = 1; }
@@ -59,7 +57,7 @@ namespace AudioLab.Tests
 
             private static IPartsList Linked(Parts parts)
             {
-                if (parts == null) throw new COMException("no link", ENotFound);
+                if (parts == null) throw new COMException("no link", Wasapi.ENotFound);
                 return parts;
             }
         }
